@@ -116,6 +116,7 @@ namespace ZalreTra
                 this.Activate();
 
                 // Create Google Calendar API service.
+                initializer.BaseUri = _settings.GoogleCalendarUri;
                 _service = new CalendarService(initializer);
 
                 //

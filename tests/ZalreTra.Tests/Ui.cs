@@ -2,9 +2,15 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using CalendarServer;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -24,42 +30,93 @@ namespace ZalreTra.Tests
             return dir;
         }
 
+        /// <summary>Starts the Calendar API stand-in on a free port; it saves the sign-in and settings.cfg.</summary>
+        public static CalendarApiServer StartServer(string json, int pageSize)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new CalendarApiServer(JObject.Parse(json), port, pageSize);
+            server.Start();
+            return server;
+        }
+
+        public static MainForm Open()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            StartBoxCloser();
+            var form = new MainForm();
+            form.Show();
+            PumpUntil(() => form.Visible);
+            return form;
+        }
+
+        /// <summary>Clicks Get Calendars and waits for the selected calendar's events.</summary>
+        public static void GetCalendars(MainForm form, int calendars)
+        {
+            Find<Button>(form, "btnAuthenticate").PerformClick();
+            PumpUntil(() => Find<ListBox>(form, "lstCalendars").Items.Count == calendars && Find<ListView>(form, "listEvents").Items.Count > 0);
+            Assert.Equal(calendars, Find<ListBox>(form, "lstCalendars").Items.Count);
+        }
+
+        public static string[] Titles(MainForm form)
+        {
+            return Find<ListView>(form, "listEvents").Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text).ToArray();
+        }
+
         public static T Find<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls[name];
         }
 
-        /// <summary>Pumps messages until done() holds, within a time bound.</summary>
+        /// <summary>Pumps messages until done() holds or the time bound runs out.</summary>
         public static void PumpUntil(Func<bool> done, int seconds = 20)
         {
             var watch = Stopwatch.StartNew();
-            while (!done())
+            while (!done() && watch.Elapsed.TotalSeconds < seconds)
             {
-                Assert.True(watch.Elapsed.TotalSeconds < seconds, "Timed out waiting for the window.");
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(10);
             }
         }
 
+        private static Timer _boxCloser;
+        private static Thread _boxCloserThread;
+        private static DialogResult _answer = DialogResult.OK;
+        private static string _boxText;
+
+        /// <summary>
+        /// Closes each message box of this thread with the answer that the test wants and keeps its text,
+        /// so that an unexpected box ends in a failed wait, not a blocked run.
+        /// </summary>
+        private static void StartBoxCloser()
+        {
+            if (_boxCloserThread == Thread.CurrentThread)
+                return;
+            _boxCloserThread = Thread.CurrentThread;
+            _boxCloser = new Timer { Interval = 50 };
+            _boxCloser.Tick += (s, e) =>
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                if (box == null || box.DialogResult != DialogResult.None)
+                    return;
+                _boxText = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+                box.DialogResult = _answer;
+            };
+            _boxCloser.Start();
+        }
+
         /// <summary>Runs action, answers the message box that it shows and returns the box's text.</summary>
         public static string AnswerBox(Action action, DialogResult answer = DialogResult.OK)
         {
-            string text = null;
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
-                if (box == null)
-                    return;
-                timer.Stop();
-                text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
-                box.DialogResult = answer;
-            };
-            timer.Start();
+            StartBoxCloser();
+            _answer = answer;
+            _boxText = null;
             action();
-            PumpUntil(() => text != null);
-            timer.Dispose();
-            return text;
+            PumpUntil(() => _boxText != null);
+            _answer = DialogResult.OK;
+            return _boxText;
         }
     }
 

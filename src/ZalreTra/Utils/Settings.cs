@@ -11,6 +11,7 @@ namespace ZalreTra.Utils
 
         private string _googleUser;
         private string _googleClientId;
+        private string _googleCalendarUri;
         private bool _googleOAuthUseDefault = true;
 
 		public Settings ()
@@ -58,6 +59,12 @@ namespace ZalreTra.Utils
         {
             get { return _googleClientId; }
             set { _googleClientId = value; }
+        }
+
+        public string GoogleCalendarUri
+        {
+            get { return _googleCalendarUri; }
+            set { _googleCalendarUri = value; }
         }
 
         [XmlIgnore]
