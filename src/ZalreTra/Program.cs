@@ -13,6 +13,7 @@ namespace ZalreTra
         [STAThread]
         static void Main()
         {
+            Google.ApplicationContext.RegisterLogger(new ZalreTra.Utils.Log4NetLogger());
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm());

@@ -361,7 +361,7 @@ namespace ZalreTra
                 var fileList = new StringCollection();
                 fileList.Add(logFileName);
 
-                if (listEvents.SelectedIndices.Count > 0 || listEvents.Items.Count == 1)
+                if (needCopyEvents && (listEvents.SelectedIndices.Count > 0 || listEvents.Items.Count == 1))
                 {
                     var eventsDir = Path.Combine(GetParentDir(), "Events");
                     Directory.CreateDirectory(eventsDir);

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -44,7 +45,8 @@ namespace ZalreTra.Tests
 
         public void Dispose()
         {
-            _form.Close();
+            if (!_form.IsDisposed)
+                _form.Close();
             _server.Dispose();
         }
 
@@ -127,8 +129,50 @@ namespace ZalreTra.Tests
         }
 
         [Fact]
+        public void CopyLogPutsTheNetworkLogOnTheClipboard()
+        {
+            Ui.GetCalendars(_form, 4);
+            Ui.Find<ListView>(_form, "listEvents").Items[0].Selected = true;
+
+            var text = Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnCopyToClipboard").PerformClick());
+
+            Assert.Equal(Copied, text);
+            var files = Clipboard.GetFileDropList().Cast<string>().ToArray();
+            Assert.Equal(new[] { "System.Net.trace.log" }, files.Select(Path.GetFileName));
+            Assert.Contains("/calendar/v3/users/me/calendarList", File.ReadAllText(files[0]));
+        }
+
+        [Fact]
+        public void CopyEventsPutsTheChosenEventAndItsSeriesOnTheClipboardUntilClosed()
+        {
+            Ui.GetCalendars(_form, 4);
+            Ui.PumpUntil(() => Ui.Titles(_form).Length == 3);
+            Ui.Find<ListView>(_form, "listEvents").Items[2].Selected = true;
+
+            var text = Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnSaveEvent").PerformClick());
+
+            Assert.Equal(Copied, text);
+            var files = Clipboard.GetFileDropList().Cast<string>().ToArray();
+            Assert.Equal("System.Net.trace.log", Path.GetFileName(files[0]));
+            Assert.StartsWith("Events_", Path.GetFileName(files[1]));
+            var events = File.ReadAllText(files[1]);
+            Assert.StartsWith("{\"id\":\"alice@example.com\"", events);
+            Assert.Contains("{\"id\":\"w1_1\"", events);
+            Assert.Contains("{\"id\":\"w1_2\"", events);
+            Assert.DoesNotContain("Standup", events);
+
+            _form.Close();
+            Assert.False(File.Exists(files[1]));
+            Assert.False(File.Exists(files[0]));
+        }
+
+        private const string Copied = "File is copied to clipboard. Create new email and click Edit/Paste action.";
+
+        [Fact]
         public void EmptyFieldsAndNoChoiceWarn()
         {
+            Assert.Equal("Log file is absent. Please click \"Get Calendars\" button before copying.", Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnCopyToClipboard").PerformClick()));
+            Assert.Equal("Select at least one event to copy to clipboard.", Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnSaveEvent").PerformClick()));
             Ui.Find<TextBox>(_form, "tbUser").Text = "";
             Assert.Equal("Enter your Google email address.", Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnAuthenticate").PerformClick()));
             Assert.Equal("Please enter event ID.", Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnFindEventsById").PerformClick()));

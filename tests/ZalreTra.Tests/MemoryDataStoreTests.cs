@@ -1,12 +1,15 @@
 using System;
 using System.IO;
-using System.Threading.Tasks;
 using Google.Apis.Auth.OAuth2.Responses;
 using Xunit;
 using ZalreTra.Api;
 
+// These tests wait on the store's tasks: as async tests they would leave the thread that the window tests share.
+#pragma warning disable xUnit1031
+
 namespace ZalreTra.Tests
 {
+    [Collection("Program")]
     public class MemoryDataStoreTests
     {
         private const string Vendor = "client.apps.googleusercontent.com";
@@ -23,55 +26,60 @@ namespace ZalreTra.Tests
             File.WriteAllText(SavedFile(email), "{\"access_token\":\"" + accessToken + "\"}");
         }
 
-        [Fact]
-        public async Task StoredValueComesBackUntilDeleted()
+        private static TokenResponse Get(MemoryDataStore store, string email)
         {
-            var store = new MemoryDataStore(Vendor, "a@example.com", _folder, true);
-            await store.StoreAsync("a@example.com", new TokenResponse { AccessToken = "t1" });
-
-            Assert.Equal("t1", (await store.GetAsync<TokenResponse>("a@example.com")).AccessToken);
-            await store.DeleteAsync<TokenResponse>("a@example.com");
-            Assert.Null(await store.GetAsync<TokenResponse>("a@example.com"));
+            return store.GetAsync<TokenResponse>(email).Result;
         }
 
         [Fact]
-        public async Task MissingKeyFallsBackToTheSavedFileUnlessCheckedFromScratch()
+        public void StoredValueComesBackUntilDeleted()
+        {
+            var store = new MemoryDataStore(Vendor, "a@example.com", _folder, true);
+            store.StoreAsync("a@example.com", new TokenResponse { AccessToken = "t1" }).Wait();
+
+            Assert.Equal("t1", Get(store, "a@example.com").AccessToken);
+            store.DeleteAsync<TokenResponse>("a@example.com").Wait();
+            Assert.Null(Get(store, "a@example.com"));
+        }
+
+        [Fact]
+        public void MissingKeyFallsBackToTheSavedFileUnlessCheckedFromScratch()
         {
             Save("a@example.com", "saved");
 
             var store = new MemoryDataStore(Vendor, "a@example.com", _folder, false);
-            Assert.Equal("saved", (await store.GetAsync<TokenResponse>("a@example.com")).AccessToken);
+            Assert.Equal("saved", Get(store, "a@example.com").AccessToken);
             Assert.True(store.IsSavedFileUsed);
 
             var fromScratch = new MemoryDataStore(Vendor, "a@example.com", _folder, true);
-            Assert.Null(await fromScratch.GetAsync<TokenResponse>("a@example.com"));
+            Assert.Null(Get(fromScratch, "a@example.com"));
             Assert.False(fromScratch.IsSavedFileUsed);
         }
 
         [Fact]
-        public async Task ClearRemovesTheSavedFile()
+        public void ClearRemovesTheSavedFile()
         {
             Save("a@example.com", "saved");
             var store = new MemoryDataStore(Vendor, "a@example.com", _folder, false);
-            await store.GetAsync<TokenResponse>("a@example.com");
+            Get(store, "a@example.com");
 
-            await store.ClearAsync();
+            store.ClearAsync().Wait();
 
             Assert.False(File.Exists(SavedFile("a@example.com")));
             Assert.False(store.IsSavedFileUsed);
-            Assert.Null(await store.GetAsync<TokenResponse>("a@example.com"));
+            Assert.Null(Get(store, "a@example.com"));
         }
 
         [Fact]
-        public async Task StoreUserMovesTheEntryToTheNewEmailAndSavesIt()
+        public void StoreUserMovesTheEntryToTheNewEmailAndSavesIt()
         {
             var store = new MemoryDataStore(Vendor, "a@example.com", _folder, true);
-            await store.StoreAsync("a@example.com", new TokenResponse { AccessToken = "t1" });
+            store.StoreAsync("a@example.com", new TokenResponse { AccessToken = "t1" }).Wait();
 
             store.StoreUser("b@example.com");
 
-            Assert.Null(await store.GetAsync<TokenResponse>("a@example.com"));
-            Assert.Equal("t1", (await store.GetAsync<TokenResponse>("b@example.com")).AccessToken);
+            Assert.Null(Get(store, "a@example.com"));
+            Assert.Equal("t1", Get(store, "b@example.com").AccessToken);
             Assert.Contains("t1", File.ReadAllText(SavedFile("b@example.com")));
         }
     }

@@ -9,6 +9,7 @@ using ZalreTra.Utils;
 
 namespace ZalreTra.Tests
 {
+    [Collection("Program")]
     public class StringUtilsTests
     {
         [Fact]

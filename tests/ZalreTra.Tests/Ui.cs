@@ -12,8 +12,6 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using Timer = System.Windows.Forms.Timer;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ZalreTra.Tests
 {
     /// <summary>Drives the program's windows: one form at a time, in a temporary XDG_CONFIG_HOME.</summary>
@@ -46,6 +44,7 @@ namespace ZalreTra.Tests
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             StartBoxCloser();
+            _boxText = null;
             var form = new MainForm();
             form.Show();
             PumpUntil(() => form.Visible);
@@ -57,7 +56,7 @@ namespace ZalreTra.Tests
         {
             Find<Button>(form, "btnAuthenticate").PerformClick();
             PumpUntil(() => Find<ListBox>(form, "lstCalendars").Items.Count == calendars && Find<ListView>(form, "listEvents").Items.Count > 0);
-            Assert.Equal(calendars, Find<ListBox>(form, "lstCalendars").Items.Count);
+            Assert.True(calendars == Find<ListBox>(form, "lstCalendars").Items.Count, "Get Calendars: " + _boxText);
         }
 
         public static string[] Titles(MainForm form)
@@ -120,7 +119,10 @@ namespace ZalreTra.Tests
         }
     }
 
-    /// <summary>Starts the program once, as a user does, and closes its window when it has loaded.</summary>
+    /// <summary>
+    /// Starts the program once, as a user does, and closes its window when it has loaded. Every test class is
+    /// in its collection, so that tests run one at a time after the registrations that Program.Main makes.
+    /// </summary>
     public class ProgramFixture
     {
         public string ShownUser;
