@@ -17,7 +17,7 @@ namespace ZalreTra.Tests
     /// <summary>Drives the program's windows: one form at a time, in a temporary XDG_CONFIG_HOME.</summary>
     internal static class Ui
     {
-        public static string NewConfigHome(string googleUser)
+        public static void NewConfigHome(string googleUser)
         {
             var dir = Path.Combine(Path.GetTempPath(), "zalretra-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "AldeMex"));
@@ -25,7 +25,6 @@ namespace ZalreTra.Tests
             if (googleUser != null)
                 File.WriteAllText(Path.Combine(dir, "AldeMex", "settings.cfg"),
                     "<?xml version=\"1.0\"?><Settings><GoogleUser>" + googleUser + "</GoogleUser></Settings>");
-            return dir;
         }
 
         /// <summary>Starts the Calendar API stand-in on a free port; it saves the sign-in and settings.cfg.</summary>
