@@ -58,7 +58,6 @@ namespace ZalreTra.Tests
             var calendars = Ui.Find<ListBox>(_form, "lstCalendars");
             Assert.Equal(new[] { "Alice", "Alpha", "Zeta", "Beta" }, calendars.Items.Cast<string>());
             Assert.Equal(0, calendars.SelectedIndex);
-            Ui.PumpUntil(() => Ui.Titles(_form).Length == 3);
             Assert.Equal(new[] { "Holiday", "Standup", "Weekly" }, Ui.Titles(_form));
             var dates = Ui.Find<ListView>(_form, "listEvents").Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
             Assert.Equal(DateTime.Today.ToString("d"), dates[0]);
@@ -115,7 +114,6 @@ namespace ZalreTra.Tests
         public void DeleteEventsRemovesTheChosenRecurringSeries()
         {
             Ui.GetCalendars(_form, 4);
-            Ui.PumpUntil(() => Ui.Titles(_form).Length == 3);
             Ui.Find<ListView>(_form, "listEvents").Items[2].Selected = true;
 
             var text = Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnDelEvents").PerformClick(), DialogResult.Yes);
@@ -146,7 +144,6 @@ namespace ZalreTra.Tests
         public void CopyEventsPutsTheChosenEventAndItsSeriesOnTheClipboardUntilClosed()
         {
             Ui.GetCalendars(_form, 4);
-            Ui.PumpUntil(() => Ui.Titles(_form).Length == 3);
             Ui.Find<ListView>(_form, "listEvents").Items[2].Selected = true;
 
             var text = Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnSaveEvent").PerformClick());
