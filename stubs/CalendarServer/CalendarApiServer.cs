@@ -23,6 +23,7 @@ namespace CalendarServer
     public class CalendarApiServer : IDisposable
     {
         private const string ClientId = "YOUR_CLIENT_ID.apps.googleusercontent.com";
+        private const int DefaultPageSize = 250;
         private readonly HttpListener _listener = new HttpListener();
         private readonly JObject _data;
         private readonly int _pageSize;
@@ -30,7 +31,7 @@ namespace CalendarServer
 
         public string Uri { get; }
 
-        public CalendarApiServer(JObject data, int port, int pageSize = 250)
+        public CalendarApiServer(JObject data, int port, int pageSize = DefaultPageSize)
         {
             _data = data;
             _pageSize = pageSize;
@@ -44,7 +45,7 @@ namespace CalendarServer
         public static void Main(string[] args)
         {
             var server = new CalendarApiServer(JObject.Parse(File.ReadAllText(args[0])), int.Parse(args[1]),
-                args.Length > 2 ? int.Parse(args[2]) : 250);
+                args.Length > 2 ? int.Parse(args[2]) : DefaultPageSize);
             server.Start();
             Console.WriteLine("Calendar API stand-in for {0} on {1}", server.Account, server.Uri);
             Thread.Sleep(Timeout.Infinite);
