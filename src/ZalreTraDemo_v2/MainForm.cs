@@ -297,7 +297,7 @@ namespace ZalreTra
 
 
                 var dupList = new List<string>();
-                foreach (var oneEvent in events)
+                foreach (var oneEvent in events.Select(pair => pair.Value))
                 {
                     if (dupList.Contains(oneEvent.Id))
                         continue;
@@ -492,9 +492,9 @@ namespace ZalreTra
             }
         }
 
-        private async Task<List<Event>> GetSelectedEvents()
+        private async Task<List<KeyValuePair<string, Event>>> GetSelectedEvents()
         {
-            var reason = new List<Event>();
+            var reason = new List<KeyValuePair<string, Event>>();
             var dupIds = new List<string>();
 
             var ids = new List<int>();
@@ -511,7 +511,7 @@ namespace ZalreTra
                 if (!string.IsNullOrEmpty(oneEvent.Value.Id) && !dupIds.Contains(oneEvent.Value.Id))
                 {
                     dupIds.Add(oneEvent.Value.Id);
-                    reason.Add(oneEvent.Value);
+                    reason.Add(oneEvent);
                 }
 
                 var items = await FindReleatedEvents(oneEvent.Key, oneEvent.Value);
@@ -520,7 +520,7 @@ namespace ZalreTra
                     if (!string.IsNullOrEmpty(itemEvent.Id) && !dupIds.Contains(itemEvent.Id))
                     {
                         dupIds.Add(itemEvent.Id);
-                        reason.Add(itemEvent);
+                        reason.Add(new KeyValuePair<string, Event>(oneEvent.Key, itemEvent));
                     }
                 }
             }
@@ -528,10 +528,10 @@ namespace ZalreTra
             //Perform sorting for Events
             reason.Sort((e1, e2) =>
             {
-                if (string.IsNullOrWhiteSpace(e1.Id) || string.IsNullOrWhiteSpace(e2.Id))
+                if (string.IsNullOrWhiteSpace(e1.Value.Id) || string.IsNullOrWhiteSpace(e2.Value.Id))
                     return 0;
 
-                return string.Compare(e1.Id, e2.Id, true);
+                return string.Compare(e1.Value.Id, e2.Value.Id, true);
             });
 
             return reason;
@@ -627,18 +627,17 @@ namespace ZalreTra
         {
             var events = await GetSelectedEvents();
 
-            var dupIds = new List<string>();
+            var dupIds = new List<KeyValuePair<string, string>>();
             foreach (var e in events)
             {
-                var id = !string.IsNullOrEmpty(e.RecurringEventId) ? e.RecurringEventId : e.Id;
+                var id = new KeyValuePair<string, string>(e.Key, !string.IsNullOrEmpty(e.Value.RecurringEventId) ? e.Value.RecurringEventId : e.Value.Id);
                 if(!dupIds.Contains(id))
                     dupIds.Add(id);
             }
 
-            var calId = _calendars[lstCalendars.SelectedIndex].Id;
             foreach (var id in dupIds)
             {
-                await _service.Events.Delete(calId, id).ExecuteAsync();
+                await _service.Events.Delete(id.Key, id.Value).ExecuteAsync();
             }
 
             await RefreshCalendars();

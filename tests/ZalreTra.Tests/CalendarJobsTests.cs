@@ -127,6 +127,23 @@ namespace ZalreTra.Tests
         }
 
         [Fact]
+        public void DeleteEventsFoundInAnotherCalendarDeletesThemThere()
+        {
+            Ui.GetCalendars(_form, 4);
+            Ui.Find<TextBox>(_form, "tbFindEventsByQuery").Text = "review";
+            Ui.Find<Button>(_form, "btnFindEventsByQuery").PerformClick();
+            Ui.PumpUntil(() => Ui.Titles(_form).Length == 2);
+            Ui.Find<ListView>(_form, "listEvents").Items[0].Selected = true;
+
+            Ui.AnswerBox(() => Ui.Find<Button>(_form, "btnDelEvents").PerformClick(), DialogResult.Yes);
+
+            Ui.PumpUntil(() => Ui.Titles(_form).Length == 3);
+            Ui.Find<Button>(_form, "btnFindEventsByQuery").PerformClick();
+            Ui.PumpUntil(() => Ui.Titles(_form).Length == 1);
+            Assert.Equal(new[] { "Board review" }, Ui.Titles(_form));
+        }
+
+        [Fact]
         public void CopyLogPutsTheNetworkLogOnTheClipboard()
         {
             Ui.GetCalendars(_form, 4);
