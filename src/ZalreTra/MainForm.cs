@@ -77,8 +77,8 @@ namespace ZalreTra
         {
             try
             {
-                var strExeFilePath = Path.Combine(GetParentDir(), "System.Net.trace.log");
-                File.Delete(strExeFilePath);
+                var logFileName = Path.Combine(GetParentDir(), "System.Net.trace.log");
+                File.Delete(logFileName);
             }
             catch (Exception)
             {
@@ -187,10 +187,10 @@ namespace ZalreTra
 
         private async void lstCalendars_SelectedIndexChanged(object sender, EventArgs e)
         {
-            await RefreshCalendars();
+            await RefreshEvents();
         }
 
-        private async Task RefreshCalendars()
+        private async Task RefreshEvents()
         {
             try
             {
@@ -268,7 +268,7 @@ namespace ZalreTra
 
         private async void dtPicker_DateChanged(object sender, DateRangeEventArgs e)
         {
-            await RefreshCalendars();
+            await RefreshEvents();
         }
 
         private string GetParentDir()
@@ -376,10 +376,10 @@ namespace ZalreTra
 
                 MessageBox.Show(this, "File is copied to clipboard. Create new email and click Edit/Paste action.", "Events", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            catch (Exception e3)
+            catch (Exception ex)
             {
-                _log.Error("Can't copy to clipboard.", e3);
-                MessageBox.Show(this, "Can't copy to clipboard: " + e3.Message + "\n" + e3.StackTrace, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                _log.Error("Can't copy to clipboard.", ex);
+                MessageBox.Show(this, "Can't copy to clipboard: " + ex.Message + "\n" + ex.StackTrace, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
             }
         }
@@ -494,7 +494,7 @@ namespace ZalreTra
 
         private async Task<List<KeyValuePair<string, Event>>> GetSelectedEvents()
         {
-            var reason = new List<KeyValuePair<string, Event>>();
+            var selectedEvents = new List<KeyValuePair<string, Event>>();
             var dupIds = new List<string>();
 
             var ids = new List<int>();
@@ -511,22 +511,22 @@ namespace ZalreTra
                 if (!string.IsNullOrEmpty(oneEvent.Value.Id) && !dupIds.Contains(oneEvent.Value.Id))
                 {
                     dupIds.Add(oneEvent.Value.Id);
-                    reason.Add(oneEvent);
+                    selectedEvents.Add(oneEvent);
                 }
 
-                var items = await FindReleatedEvents(oneEvent.Key, oneEvent.Value);
+                var items = await FindRelatedEvents(oneEvent.Key, oneEvent.Value);
                 foreach (var itemEvent in items)
                 {
                     if (!string.IsNullOrEmpty(itemEvent.Id) && !dupIds.Contains(itemEvent.Id))
                     {
                         dupIds.Add(itemEvent.Id);
-                        reason.Add(new KeyValuePair<string, Event>(oneEvent.Key, itemEvent));
+                        selectedEvents.Add(new KeyValuePair<string, Event>(oneEvent.Key, itemEvent));
                     }
                 }
             }
 
             //Perform sorting for Events
-            reason.Sort((e1, e2) =>
+            selectedEvents.Sort((e1, e2) =>
             {
                 if (string.IsNullOrWhiteSpace(e1.Value.Id) || string.IsNullOrWhiteSpace(e2.Value.Id))
                     return 0;
@@ -534,9 +534,9 @@ namespace ZalreTra
                 return string.Compare(e1.Value.Id, e2.Value.Id, true);
             });
 
-            return reason;
+            return selectedEvents;
         }
-        private async Task<List<Event>> FindReleatedEvents(string calId, Event oneEvent)
+        private async Task<List<Event>> FindRelatedEvents(string calId, Event oneEvent)
         {
             var dupIds = new Dictionary<string , Event>();
             dupIds.Add(oneEvent.Id, oneEvent);
@@ -640,7 +640,7 @@ namespace ZalreTra
                 await _service.Events.Delete(id.Key, id.Value).ExecuteAsync();
             }
 
-            await RefreshCalendars();
+            await RefreshEvents();
         }
 
         protected override void Dispose(bool disposing)

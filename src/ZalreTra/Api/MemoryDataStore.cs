@@ -48,7 +48,7 @@ namespace ZalreTra.Api
                     _storage.Remove(key);
                 _storage.Add(key, serialized);
             }
-            return EmpyAsync();
+            return EmptyAsync();
         }
 
         public Task DeleteAsync<T>(string key)
@@ -61,7 +61,7 @@ namespace ZalreTra.Api
                 if (_storage.ContainsKey(key))
                     _storage.Remove(key);
             }
-            return EmpyAsync();
+            return EmptyAsync();
         }
 
         public Task<T> GetAsync<T>(string key)
@@ -123,7 +123,7 @@ namespace ZalreTra.Api
 
             _isSavedFileUsed = false;
 
-            return EmpyAsync();
+            return EmptyAsync();
         }
 
         public void StoreUser(string email)
@@ -150,7 +150,7 @@ namespace ZalreTra.Api
             return Path.Combine(_folder, vendorId + '-' + email + ".json");
         }
 
-        public static Task EmpyAsync()
+        public static Task EmptyAsync()
         {
             return Task.Factory.StartNew(() => { });
         }

@@ -148,9 +148,9 @@ namespace ZalreTra.Utils
         /// <summary>
         /// Computes MD5 hash of string
         /// </summary>
-        internal static string GetHashStr(string str, bool ingnoreCase)
+        internal static string GetHashStr(string str, bool ignoreCase)
         {
-            byte[] hash = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(ingnoreCase ? str.ToLower() : str));
+            byte[] hash = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(ignoreCase ? str.ToLower() : str));
             string strRes = string.Empty;
             for (int i = 0; i < hash.Length; ++i)
                 strRes += hash[i].ToString("X");
