@@ -254,7 +254,7 @@ namespace ZalreTra
                 var dtflag = GetDateTime(oneEvent.Value.Start);
                 var item = new ListViewItem(new[] { (dtflag.Value ? dtflag.Key.Date : dtflag.Key).ToString(dtflag.Value ? "d" : "g", CultureInfo.CurrentCulture), oneEvent.Value.Summary });
                 listEvents.Items.Add(item);
-                _events.Add(new KeyValuePair<string, Event>(oneEvent.Key, oneEvent.Value));
+                _events.Add(oneEvent);
             }
         }
         private static KeyValuePair<DateTime, bool> GetDateTime(EventDateTime dt)

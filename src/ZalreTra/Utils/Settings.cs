@@ -29,8 +29,7 @@ namespace ZalreTra.Utils
                     using (Stream stream = new FileStream(path, FileMode.Open))
                     {
                         XmlSerializer serializer = GetSerializer(typeof(Settings));
-                        Settings settings = (Settings)serializer.Deserialize(stream);
-                        return settings;
+                        return (Settings)serializer.Deserialize(stream);
                     }
                 }
             }

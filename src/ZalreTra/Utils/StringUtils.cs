@@ -175,8 +175,7 @@ namespace ZalreTra.Utils
 
         private static string GetRegValue(string branch, string key)
         {
-            object res = GetRegistryValue(branch, key, null);
-            return (string)res;
+            return (string)GetRegistryValue(branch, key, null);
         }
 
         public static int ParseInt(string strValPar)
@@ -209,17 +208,15 @@ namespace ZalreTra.Utils
         public static DateTime ParseDateTime(string strDate)
         {
             DateTimeStyles dateTimeStyles = strDate.EndsWith("Z", StringComparison.InvariantCultureIgnoreCase) ? DateTimeStyles.AdjustToUniversal : DateTimeStyles.None;
-            DateTime dtRes = DateTime.MinValue;
             try
             {
-                dtRes = DateTime.ParseExact(strDate, _dateTimeFormats, null, dateTimeStyles);
+                return DateTime.ParseExact(strDate, _dateTimeFormats, null, dateTimeStyles);
             }
             catch (Exception)
             {
                 _log.WarnFormat("Can't parse datetime: {0}", strDate);
                 throw;
             }
-            return dtRes;
         }
 
        /// <summary>
@@ -313,8 +310,7 @@ namespace ZalreTra.Utils
         {
             string msg = ex.Message;
 
-            var tre = ex as TokenResponseException ?? (ex.InnerException == null || !(ex.InnerException is TokenResponseException) ?
-                null : (TokenResponseException)ex.InnerException);
+            var tre = ex as TokenResponseException ?? ex.InnerException as TokenResponseException;
 
             if (tre != null)
             {
@@ -407,9 +403,9 @@ namespace ZalreTra.Utils
             if (exception as T != null)
                 return (T)exception;
 
-            var ex1 = GetException<T>(exception.InnerException) as Exception;
+            var ex1 = GetException<T>(exception.InnerException);
             if (ex1 != null)
-                return (T)ex1;
+                return ex1;
 
             var aex = exception as AggregateException;
             if (aex == null)
@@ -417,9 +413,9 @@ namespace ZalreTra.Utils
 
             foreach (var ex2a in aex.InnerExceptions)
             {
-                var ex2 = GetException<T>(ex2a) as Exception;
+                var ex2 = GetException<T>(ex2a);
                 if (ex2 != null)
-                    return (T)ex2;
+                    return ex2;
             }
 
             return default(T);
