@@ -584,13 +584,13 @@ namespace ZalreTra
 
         private void tbFindEventsById_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.KeyValue == 13)
+            if (e.KeyCode == Keys.Enter)
                 btnFindEventsById_Click(null, null);
         }
 
         private void tbFindEventsByQuery_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.KeyValue == 13)
+            if (e.KeyCode == Keys.Enter)
                 btnFindEventsByQuery_Click(null, null);
         }
 

@@ -2,6 +2,7 @@ using System.Xml.Serialization;
 using System.Windows.Forms;
 using System.IO;
 using System;
+using ZalreTra.Api;
 
 namespace ZalreTra.Utils
 {
@@ -69,7 +70,7 @@ namespace ZalreTra.Utils
         [XmlIgnore]
         public string GoogleClientIdActual
         {
-            get { return GoogleOAuthUseDefault || string.IsNullOrWhiteSpace(GoogleClientId) ? "YOUR_CLIENT_ID.apps.googleusercontent.com" : GoogleClientId; }
+            get { return GoogleOAuthUseDefault || string.IsNullOrWhiteSpace(GoogleClientId) ? GoogleAuthHelper.ClientId : GoogleClientId; }
         }
 
         public static string GetFilePath()
