@@ -7,9 +7,9 @@ using Xunit;
 
 namespace ZalreTra.Tests
 {
-    /// <summary>The jobs of the main window, against the Calendar API stand-in.</summary>
+    /// <summary>What the main window does, against the Calendar API stand-in.</summary>
     [Collection("Program")]
-    public class CalendarJobsTests : IDisposable
+    public class MainFormTests : IDisposable
     {
         // Times are UTC: TODAY, TOMORROW and YESTERDAY are replaced by those dates.
         private const string Data = @"{'account': 'alice@example.com', 'calendars': [
@@ -30,7 +30,7 @@ namespace ZalreTra.Tests
         private readonly IDisposable _server;
         private readonly MainForm _form;
 
-        public CalendarJobsTests()
+        public MainFormTests()
         {
             Ui.NewConfigHome(null);
             var today = DateTime.UtcNow.Date;
